@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.CompilerServices;
+using Spectre.Console;
+
+namespace DalbeMex.Cli
+{
+    /// <summary>
+    /// Shared console helpers so every handler reports progress steps and errors in the same form.
+    /// </summary>
+    internal static class ConsoleExtensions
+    {
+        public static void Begin(this ProgressTask ctx, string description)
+        {
+            ctx.StartTask();
+            AnsiConsole.WriteLine(description);
+        }
+
+        public static void Finish(this ProgressTask ctx, string description)
+        {
+            // Forces the bar to full before stopping, since a step may end without reporting its
+            // last increment.
+            ctx.Value(ctx.MaxValue);
+            AnsiConsole.WriteLine(description);
+            ctx.StopTask();
+        }
+
+        public static Progress WithStandardColumns(this Progress progress)
+        {
+            return progress.Columns(new TaskDescriptionColumn(), new ProgressBarColumn(), new PercentageColumn(),
+                new RemainingTimeColumn(), new SpinnerColumn());
+        }
+
+        public static void WriteError(string error)
+        {
+            // The interpolated markup call escapes the message, so brackets in paths or exception
+            // text print as-is.
+            AnsiConsole.MarkupLineInterpolated($"[red]{error}[/]");
+        }
+    }
+}
