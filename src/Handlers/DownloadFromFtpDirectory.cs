@@ -106,7 +106,7 @@ namespace DalbeMex.Cli.Handlers
                                     var fileInfo = new FileInfo(localPath);
                                     // Set after the move, because writing the file would otherwise
                                     // reset its modified time.
-                                    fileInfo.LastWriteTime = item.Modified;
+                                    fileInfo.LastWriteTimeUtc = item.Modified;
 
                                     downloadingTask.Finish("Downloaded");
                                 }

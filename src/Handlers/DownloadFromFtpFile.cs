@@ -76,7 +76,7 @@ namespace DalbeMex.Cli.Handlers
                         var fileInfo = new FileInfo(options.LocalFilePath);
                         // Set after the move so the rename does not leave the download time in
                         // place.
-                        fileInfo.LastWriteTime = ftpInfo.Modified;
+                        fileInfo.LastWriteTimeUtc = ftpInfo.Modified;
 
                         downloadingTask.Finish("Downloaded");
 
