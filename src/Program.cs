@@ -73,9 +73,10 @@ namespace DalbeMex.Cli
                         }
                         catch (Exception e)
                         {
-                            // Exceptions thrown by a handler arrive wrapped by reflection and are
-                            // printed here instead of ending the process.
+                            // Exceptions thrown by a handler arrive wrapped by reflection; they are
+                            // printed here and the process ends with exit code 1.
                             AnsiConsole.WriteException(e, ExceptionFormats.ShortenEverything);
+                            Environment.ExitCode = 1;
                         }
 
                         // Stops at the first matching interface of this type and moves on to the

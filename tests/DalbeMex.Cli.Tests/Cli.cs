@@ -6,16 +6,18 @@ using System.IO;
 namespace DalbeMex.Cli.Tests
 {
     /// <summary>
-    /// Runs the built program as a user does, as a child process, and returns all it printed.
+    /// Runs the built program as a user does, as a child process, and returns all it printed and
+    /// its exit code.
     /// </summary>
     internal static class Cli
     {
         public static string Run(string workingDirectory, params string[] args)
         {
-            return Run(workingDirectory, new Dictionary<string, string>(), args);
+            return Run(workingDirectory, new Dictionary<string, string>(), out _, args);
         }
 
-        public static string Run(string workingDirectory, IDictionary<string, string> environment, params string[] args)
+        public static string Run(string workingDirectory, IDictionary<string, string> environment, out int exitCode,
+            params string[] args)
         {
             var startInfo = new ProcessStartInfo("dotnet")
             {
@@ -43,6 +45,7 @@ namespace DalbeMex.Cli.Tests
                     process.Kill(true);
                 }
 
+                exitCode = process.ExitCode;
                 return output.Result + error.Result;
             }
         }

@@ -38,7 +38,7 @@ namespace DalbeMex.Cli.Tests
         {
             using (var server = new FtpServer(m_remote))
             {
-                _Run(server, s_tokyo, "download-ftp-directory", "--remote-directory-path", "/",
+                _Run(server, s_tokyo, out _, "download-ftp-directory", "--remote-directory-path", "/",
                     "--local-directory-path", "local");
             }
 
@@ -54,7 +54,7 @@ namespace DalbeMex.Cli.Tests
         {
             using (var server = new FtpServer(m_remote))
             {
-                _Run(server, [], "download-ftp-directory", "--remote-directory-path", "/",
+                _Run(server, [], out _, "download-ftp-directory", "--remote-directory-path", "/",
                     "--local-directory-path", "local", option, pattern);
             }
 
@@ -66,7 +66,7 @@ namespace DalbeMex.Cli.Tests
         {
             using (var server = new FtpServer(m_remote))
             {
-                _Run(server, s_tokyo, "download-ftp-file", "--remote-file-path", "/a.mp3",
+                _Run(server, s_tokyo, out _, "download-ftp-file", "--remote-file-path", "/a.mp3",
                     "--local-file-path", "renamed.mp3");
             }
 
@@ -76,7 +76,7 @@ namespace DalbeMex.Cli.Tests
         }
 
         [Fact]
-        public void DownloadFtpFile_OverExplicitFtps_NeedsACertificateTheSystemTrusts()
+        public void DownloadFtpFile_OverExplicitFtps_NeedsACertificateTheSystemTrusts_ElseExitsWith1()
         {
             var caPath = Path.Combine(m_root, "ca.pem");
             var certificatePath = Path.Combine(m_root, "server.pem");
@@ -87,10 +87,13 @@ namespace DalbeMex.Cli.Tests
             {
                 string[] options = ["--remote-file-path", "/b.txt", "--local-file-path", "b.txt", "--encryption-mode", "Explicit"];
 
-                Assert.Contains("AuthenticationException", _Run(server, [], "download-ftp-file", options));
+                Assert.Contains("AuthenticationException", _Run(server, [], out var exitCode, "download-ftp-file", options));
+                Assert.Equal(1, exitCode);
                 Assert.False(File.Exists(Path.Combine(m_root, "b.txt")));
 
-                _Run(server, new Dictionary<string, string> { ["SSL_CERT_FILE"] = caPath }, "download-ftp-file", options);
+                _Run(server, new Dictionary<string, string> { ["SSL_CERT_FILE"] = caPath }, out exitCode, "download-ftp-file",
+                    options);
+                Assert.Equal(0, exitCode);
                 Assert.Equal("b", File.ReadAllText(Path.Combine(m_root, "b.txt")));
             }
         }
@@ -98,11 +101,12 @@ namespace DalbeMex.Cli.Tests
         /// <summary>
         /// Runs an FTP verb against the server as the anonymous user.
         /// </summary>
-        private string _Run(FtpServer server, Dictionary<string, string> environment, string verb, params string[] options)
+        private string _Run(FtpServer server, Dictionary<string, string> environment, out int exitCode, string verb,
+            params string[] options)
         {
             string[] args = [verb, "--host", "127.0.0.1", "--port", server.Port.ToString(), "--username", "anonymous",
                 "--password", "x", .. options];
-            return Cli.Run(m_root, environment, args);
+            return Cli.Run(m_root, environment, out exitCode, args);
         }
 
         /// <summary>
