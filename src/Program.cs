@@ -73,8 +73,8 @@ namespace DalbeMex.Cli
                         }
                         catch (Exception e)
                         {
-                            // Exceptions thrown by a handler arrive wrapped by reflection; they are
-                            // printed here and the process ends with exit code 1.
+                            // Exceptions thrown by a handler arrive wrapped by reflection and are
+                            // printed here without ending the process, which then exits with code 1.
                             AnsiConsole.WriteException(e, ExceptionFormats.ShortenEverything);
                             Environment.ExitCode = 1;
                         }
