@@ -9,19 +9,19 @@ namespace DalbeMex.Cli
     /// </summary>
     internal static class ConsoleExtensions
     {
-        public static void Begin(this ProgressTask ctx, string description)
+        public static void Begin(this ProgressTask task, string description)
         {
-            ctx.StartTask();
+            task.StartTask();
             AnsiConsole.WriteLine(description);
         }
 
-        public static void Finish(this ProgressTask ctx, string description)
+        public static void Finish(this ProgressTask task, string description)
         {
             // Forces the bar to full before stopping, since a step may end without reporting its
             // last increment.
-            ctx.Value(ctx.MaxValue);
+            task.Value(task.MaxValue);
             AnsiConsole.WriteLine(description);
-            ctx.StopTask();
+            task.StopTask();
         }
 
         public static Progress WithStandardColumns(this Progress progress)
