@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CommandLine;
@@ -27,7 +28,7 @@ namespace DalbeMex.Cli
                 .WithNotParsed(errors => _HandleErrors(result, errors));
         }
 
-        private static void _HandleErrors(ParserResult<object> result, System.Collections.Generic.IEnumerable<Error> obj)
+        private static void _HandleErrors(ParserResult<object> result, IEnumerable<Error> errors)
         {
 
         }
@@ -45,31 +46,31 @@ namespace DalbeMex.Cli
         /// Runs every non-ignored type implementing IHandler of the parsed options type, so two
         /// handlers for one verb would both run.
         /// </summary>
-        private static void _Handle(object obj)
+        private static void _Handle(object options)
         {
-            var handlers = Assembly.GetExecutingAssembly()
+            var types = Assembly.GetExecutingAssembly()
                 .GetTypes();
 
-            foreach (var handler in handlers)
+            foreach (var type in types)
             {
-                var interfaces = handler.GetInterfaces();
+                var interfaces = type.GetInterfaces();
                 if (interfaces.Any(i => i == typeof(IIgnore)))
                     continue;
 
-                foreach (var r in interfaces)
+                foreach (var implementedInterface in interfaces)
                 {
-                    if (r.IsGenericType && r.GetGenericTypeDefinition() == typeof(IHandler<>) &&
-                        r.GetGenericArguments()[0] == obj.GetType())
+                    if (implementedInterface.IsGenericType && implementedInterface.GetGenericTypeDefinition() == typeof(IHandler<>) &&
+                        implementedInterface.GetGenericArguments()[0] == options.GetType())
                     {
                         // Handlers need a public parameterless constructor and are created fresh
                         // for each run.
-                        var instance = Activator.CreateInstance(handler);
+                        var instance = Activator.CreateInstance(type);
                         // The generic argument only serves nameof; the method is looked up by the
                         // name Handle on the handler type.
                         var method = instance.GetType().GetMethod(nameof(IHandler<IIgnore>.Handle));
                         try
                         {
-                            method.Invoke(instance, [obj]);
+                            method.Invoke(instance, [options]);
                         }
                         catch (Exception e)
                         {
